@@ -40,6 +40,45 @@ public sealed class LauncherServerStatus
     public string DiscordUrl { get; set; } = "";
 }
 
+public sealed class LauncherNewsItem
+{
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = "";
+
+    [JsonPropertyName("summary")]
+    public string Summary { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+
+    [JsonPropertyName("publishedAt")]
+    public DateTimeOffset PublishedAt { get; set; }
+}
+
+public sealed class CharacterListRequest
+{
+    [JsonPropertyName("username")]
+    public string Username { get; set; } = "";
+
+    [JsonPropertyName("password")]
+    public string Password { get; set; } = "";
+}
+
+public sealed class LauncherCharacterDto
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("level")]
+    public int Level { get; set; }
+}
+
+public sealed class CharacterApiEnvelope
+{
+    [JsonPropertyName("characters")]
+    public List<LauncherCharacterDto> Characters { get; set; } = new();
+}
+
 public sealed class LauncherApiClient : IDisposable
 {
     private readonly HttpClient _http;

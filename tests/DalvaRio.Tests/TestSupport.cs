@@ -1,0 +1,56 @@
+using System.Security.Cryptography;
+using AAPacker;
+
+namespace DalvaRio.Tests;
+
+/// <summary>Tests that change process-wide state (environment variables, fixed ports) run here, one at a time.</summary>
+[CollectionDefinition("ProcessWide", DisableParallelization = true)]
+public sealed class ProcessWideCollection { }
+
+public sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("dalvario-test-").FullName;
+
+    public string File(string relative, string? text = null)
+    {
+        var full = System.IO.Path.Combine(Path, relative);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full)!);
+        if (text is not null) System.IO.File.WriteAllText(full, text);
+        return full;
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, recursive: true); } catch { }
+    }
+}
+
+public static class TestData
+{
+    public static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
+
+    public static string Sha(string text) => Sha(System.Text.Encoding.UTF8.GetBytes(text));
+
+    /// <summary>Makes an archive on the AAPacker stand-in holding the given text entries.</summary>
+    public static void MakePak(string path, params (string Entry, string Text)[] entries)
+    {
+        var pak = new AAPak();
+        Assert.True(pak.NewPak(path), pak.LastError);
+        foreach (var (entry, text) in entries)
+        {
+            using var data = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
+            Assert.True(pak.AddFileFromStream(entry, data, DateTime.Now, DateTime.Now, false, out _), pak.LastError);
+        }
+        Assert.True(pak.SaveHeader(), pak.LastError);
+        pak.ClosePak();
+    }
+
+    /// <summary>The output of a built project beside this one, in the same configuration (bin/Debug/net10.0).</summary>
+    public static string BuiltOutput(string projectDir)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        var tail = System.IO.Path.Combine(dir.Parent!.Parent!.Name, dir.Parent.Name, dir.Name);
+        while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "DalvaRio.slnx"))) dir = dir.Parent!;
+        return System.IO.Path.Combine(dir.FullName, projectDir, tail);
+    }
+}
