@@ -45,12 +45,29 @@ public static class TestData
         pak.ClosePak();
     }
 
+    public static string RepoRoot
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "DalvaRio.slnx"))) dir = dir.Parent!;
+            return dir.FullName;
+        }
+    }
+
     /// <summary>The output of a built project beside this one, in the same configuration (bin/Debug/net10.0).</summary>
     public static string BuiltOutput(string projectDir)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        var tail = System.IO.Path.Combine(dir.Parent!.Parent!.Name, dir.Parent.Name, dir.Name);
-        while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "DalvaRio.slnx"))) dir = dir.Parent!;
-        return System.IO.Path.Combine(dir.FullName, projectDir, tail);
+        return System.IO.Path.Combine(RepoRoot, projectDir, "bin", dir.Parent!.Name, dir.Name);
+    }
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }
