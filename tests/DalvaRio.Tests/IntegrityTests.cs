@@ -10,9 +10,6 @@ public sealed class IntegrityTests : IDisposable
 
     public void Dispose() => _client.Dispose();
 
-    private static ManifestFile Entry(string path, string text)
-        => new() { Path = path, Size = System.Text.Encoding.UTF8.GetByteCount(text), Sha256 = TestData.Sha(text), Url = path };
-
     [Fact]
     public async Task FastComparesSizesOnly()
     {
@@ -21,7 +18,7 @@ public sealed class IntegrityTests : IDisposable
         _client.File("bin32/hash.dll", "evil");
         var manifest = new LauncherManifest
         {
-            Files = [Entry("bin32/ok.dll", "good"), Entry("bin32/size.dll", "short"), Entry("bin32/hash.dll", "good"), Entry("bin32/gone.dll", "x"), Entry("../escape.dll", "x"), Entry("release.json", "x")],
+            Files = [TestData.Entry("bin32/ok.dll", "good"), TestData.Entry("bin32/size.dll", "short"), TestData.Entry("bin32/hash.dll", "good"), TestData.Entry("bin32/gone.dll", "x"), TestData.Entry("../escape.dll", "x"), TestData.Entry("release.json", "x")],
         };
 
         var report = await IntegrityCheckService.CheckClientAsync(_client.Path, manifest, IntegrityCheckMode.Fast);
@@ -38,7 +35,7 @@ public sealed class IntegrityTests : IDisposable
         TestData.MakePak(pak, ("game/config.xml", "patched config"));
         var manifest = new LauncherManifest
         {
-            Files = [Entry("game_pak", "the original unpatched archive")],
+            Files = [TestData.Entry("game_pak", "the original unpatched archive")],
             PakPatches = [new() { Pak = "game_pak", Path = "game/config.xml", Size = 14, Sha256 = TestData.Sha("patched config") }],
         };
         var state = new ReleaseState { Release = "1.0.0" };

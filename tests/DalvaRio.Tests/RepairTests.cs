@@ -14,9 +14,6 @@ public sealed class RepairTests(LauncherSiteFixture site) : IDisposable
 
     public void Dispose() => _client.Dispose();
 
-    private static ManifestFile Entry(string path, string text)
-        => new() { Path = path, Size = Encoding.UTF8.GetByteCount(text), Sha256 = TestData.Sha(text), Url = path };
-
     /// <summary>Publishes the manifest (with a signature no key made) and its files on the stand-in.</summary>
     private async Task<LauncherManifest> PublishAsync(LauncherManifest manifest, params (string Path, string Text)[] files)
     {
@@ -42,7 +39,7 @@ public sealed class RepairTests(LauncherSiteFixture site) : IDisposable
         state.Save(_client.Path);
         var manifest = await PublishAsync(new LauncherManifest
         {
-            Files = [Entry("bin32/a.dll", "new a"), Entry("bin32/b.dll", "new b"), new() { Path = "game_pak", Size = new FileInfo(pak).Length, Sha256 = baseSha, Url = "game_pak" }],
+            Files = [TestData.Entry("bin32/a.dll", "new a"), TestData.Entry("bin32/b.dll", "new b"), new() { Path = "game_pak", Size = new FileInfo(pak).Length, Sha256 = baseSha, Url = "game_pak" }],
             PakPatches = [new() { Pak = "game_pak", Path = "game/config.xml", Size = 10, Sha256 = TestData.Sha("new config"), Url = "pak/config.xml" }],
         }, ("bin32/a.dll", "new a"), ("bin32/b.dll", "new b"), ("pak/config.xml", "new config"));
 
@@ -65,7 +62,7 @@ public sealed class RepairTests(LauncherSiteFixture site) : IDisposable
     [Fact]
     public async Task DownloadWithWrongHashFailsTheRepair()
     {
-        var manifest = await PublishAsync(new LauncherManifest { Files = [Entry("bin32/a.dll", "expected")] }, ("bin32/a.dll", "tampered"));
+        var manifest = await PublishAsync(new LauncherManifest { Files = [TestData.Entry("bin32/a.dll", "expected")] }, ("bin32/a.dll", "tampered"));
         var report = await IntegrityCheckService.CheckClientAsync(_client.Path, manifest, IntegrityCheckMode.Fast);
 
         using var source = new HttpUpdateSource(new Uri($"{site.Url}/{_updates}/"));

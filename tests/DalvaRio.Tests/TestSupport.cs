@@ -31,6 +31,10 @@ public static class TestData
 
     public static string Sha(string text) => Sha(System.Text.Encoding.UTF8.GetBytes(text));
 
+    /// <summary>A manifest entry for a text file, downloaded from its own path.</summary>
+    public static DalvaRio.Launcher.Core.Models.ManifestFile Entry(string path, string text)
+        => new() { Path = path, Size = System.Text.Encoding.UTF8.GetByteCount(text), Sha256 = Sha(text), Url = path };
+
     /// <summary>Makes an archive on the AAPacker stand-in holding the given text entries.</summary>
     public static void MakePak(string path, params (string Entry, string Text)[] entries)
     {
