@@ -59,8 +59,10 @@ public sealed class GmPanelTests : IClassFixture<GmPanelFixture>
     [Fact]
     public async Task CommandsAreCarriedOutAndAudited()
     {
-        var give = await GmPanelService.GiveItemAsync(GmPanelFixture.Url, " Тестер ", 500, 1000, 0);
-        var move = await GmPanelService.TeleportAsync(GmPanelFixture.Url, "", 8875.7f, 17696.6f, 112f);
+        var item = GmPanelService.GetDefaultItemPresets().First(p => p.Id == 500);
+        var place = GmPanelService.GetDefaultLocationPresets()[0];
+        var give = await GmPanelService.GiveItemAsync(GmPanelFixture.Url, " Тестер ", item.Id, item.DefaultCount, 0);
+        var move = await GmPanelService.TeleportAsync(GmPanelFixture.Url, "", place.X, place.Y, place.Z);
         var unknown = await GmPanelService.ExecuteCommandAsync(GmPanelFixture.Url, "Тестер", "/kick", "now");
 
         Assert.True(give.Success, give.Message);
@@ -70,7 +72,7 @@ public sealed class GmPanelTests : IClassFixture<GmPanelFixture>
 
         var audit = await GmPanelService.GetAuditLogAsync(GmPanelFixture.Url, 3);
         Assert.Equal([("kick", false), ("move", true), ("item", true)], audit.Select(a => (a.Category, a.Success)));
-        Assert.Equal("Тестер", audit[2].TargetCharacter);
+        Assert.Equal(("Тестер", "item add Тестер 500 1000 0"), (audit[2].TargetCharacter, audit[2].Action));
         Assert.Equal("move self 8875.7 17696.6 112", audit[1].Action);
     }
 }
