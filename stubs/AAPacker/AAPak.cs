@@ -80,7 +80,8 @@ public sealed class AAPak
             for (var i = 0; i < extraCount; i++) ExtraFiles.Add(ReadInfo(reader));
             return true;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or EndOfStreamException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or EndOfStreamException
+            or FormatException or ArgumentOutOfRangeException)
         {
             return Fail(ex.Message);
         }

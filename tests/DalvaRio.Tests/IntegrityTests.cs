@@ -39,7 +39,7 @@ public sealed class IntegrityTests : IDisposable
             PakPatches = [new() { Pak = "game_pak", Path = "game/config.xml", Size = 14, Sha256 = TestData.Sha("patched config") }],
         };
         var state = new ReleaseState { Release = "1.0.0" };
-        state.PatchedPaks["game_pak"] = PatchedPakState.Capture(pak, manifest.Files[0].Sha256);
+        state.PatchedPaks["Game_Pak"] = PatchedPakState.Capture(pak, manifest.Files[0].Sha256);
         state.Save(_client.Path);
 
         var full = await IntegrityCheckService.CheckClientAsync(_client.Path, manifest, IntegrityCheckMode.Full);

@@ -8,8 +8,8 @@ public sealed class SelfUpdateTests(LauncherSiteFixture site)
     [Fact]
     public async Task ReleaseWithoutOrWithWrongSignatureIsRefused()
     {
-        File.Delete(Path.Combine(site.Data.Path, "downloads", "launcher-release.sig"));
         site.Put("downloads/launcher-release.json", """{ "version": "9.0.0", "file": "DalvaRioLauncher.zip", "sha256": "00" }""");
+        File.Delete(Path.Combine(site.Data.Path, "downloads", "launcher-release.sig"));
 
         var unsigned = await LauncherSelfUpdateService.CheckForUpdateAsync(site.Url, new Version(1, 0));
         Assert.False(unsigned.UpdateNeeded);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using DalvaRio.Launcher.Core.Models;
 
 namespace DalvaRio.Launcher.Core.Update;
@@ -97,8 +98,11 @@ public sealed class ReleaseState
     /// <summary>Отображаемое название сборки.</summary>
     public string? DisplayVersion { get; set; }
     public System.DateTimeOffset InstalledAt { get; set; }
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> PakEntries { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, PatchedPakState> PatchedPaks { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     public static ReleaseState Load(string clientRoot)
