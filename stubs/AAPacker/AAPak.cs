@@ -80,8 +80,7 @@ public sealed class AAPak
             for (var i = 0; i < extraCount; i++) ExtraFiles.Add(ReadInfo(reader));
             return true;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or EndOfStreamException
-            or FormatException or ArgumentOutOfRangeException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or ArgumentOutOfRangeException)
         {
             return Fail(ex.Message);
         }
