@@ -160,8 +160,17 @@ public static class Program
                     WorkingDirectory = targetDir,
                     UseShellExecute = true
                 };
-                Process.Start(info);
-                Log("Launcher restarted successfully.");
+                // Every file is already in place, so a failed restart is logged and the update
+                // still counts as a success.
+                try
+                {
+                    Process.Start(info);
+                    Log("Launcher restarted successfully.");
+                }
+                catch (Exception ex)
+                {
+                    Log("[WARNING] Launcher restart failed: " + ex.Message);
+                }
             }
             else
             {

@@ -23,6 +23,21 @@ public sealed class UpdaterTests
     }
 
     [Fact]
+    public void FailedRestartStillCountsAsSuccess()
+    {
+        using var source = new TempDir();
+        using var target = new TempDir();
+        source.File("a.txt", "new a");
+        // A plain text file cannot be started, so the restart step throws.
+        var launcher = target.File("launcher.txt", "not a program");
+
+        var code = Program.Main(["--source", source.Path, "--target", target.Path, "--restart", launcher]);
+
+        Assert.Equal(0, code);
+        Assert.Equal("new a", File.ReadAllText(Path.Combine(target.Path, "a.txt")));
+    }
+
+    [Fact]
     public void MissingFolderTouchesNothing()
     {
         using var target = new TempDir();
