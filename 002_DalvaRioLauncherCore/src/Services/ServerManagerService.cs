@@ -113,10 +113,12 @@ namespace DalvaRio.Launcher.Core.Services
                 return true;
             }
 
-            progress?.Report("Запуск серверных служб ArcheAge Classic...");
+            progress?.Report(status.LoginRunning ? status.Message : "Запуск серверных служб ArcheAge Classic...");
 
             // The daemon is started and not tracked, so nothing here waits for it, watches it or
-            // stops it. python.exe is resolved by the shell because UseShellExecute is true.
+            // stops it. python.exe is resolved by the shell because UseShellExecute is true. With
+            // login already up the cluster is running and the game server is still loading its
+            // world, so no second supervisor is started and only the waits below run.
             var psi = new ProcessStartInfo
             {
                 FileName = "python.exe",
@@ -129,7 +131,7 @@ namespace DalvaRio.Launcher.Core.Services
 
             try
             {
-                Process.Start(psi);
+                if (!status.LoginRunning) Process.Start(psi);
             }
             catch (Exception ex)
             {
