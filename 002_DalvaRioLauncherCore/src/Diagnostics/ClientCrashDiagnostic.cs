@@ -62,9 +62,10 @@ public static partial class ClientCrashDiagnostic
         }
         catch { }
 
+        bool logFromThisSession = false;
         try
         {
-            string logTail = ReadRecentClientLogTail(clientExePath, sessionStart);
+            string logTail = ReadRecentClientLogTail(clientExePath, sessionStart, out logFromThisSession);
             if (!string.IsNullOrEmpty(logTail))
             {
                 info.ClientLogTail = logTail;
@@ -73,9 +74,9 @@ public static partial class ClientCrashDiagnostic
         }
         catch { }
 
-        // The graceful-exit check reads only the captured tail; when no log was found it sees null
-        // and reports false.
-        bool gracefulExitLogged = LogShowsGracefulExit(info.ClientLogTail);
+        // The graceful-exit check reads only a tail written during this session; when no log was
+        // found, or only the stale fallback, it reports false.
+        bool gracefulExitLogged = logFromThisSession && LogShowsGracefulExit(info.ClientLogTail);
         // A matching Windows fault event forces a crash verdict regardless of exit code or run
         // time.
         info.CrashDetected = IsCrash(exitCode, runtime, gracefulExitLogged, faultEventForProcess: info.FaultingModule != null);
@@ -216,7 +217,7 @@ public static partial class ClientCrashDiagnostic
         return latestDump;
     }
 
-    private static string ReadRecentClientLogTail(string clientExePath, DateTime sinceUtc)
+    private static string ReadRecentClientLogTail(string clientExePath, DateTime sinceUtc, out bool fromThisSession)
     {
         string clientDir = Path.GetDirectoryName(clientExePath);
         string myDocs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
@@ -259,6 +260,7 @@ public static partial class ClientCrashDiagnostic
             }
         }
 
+        fromThisSession = bestLogFile != null;
         // When no log is recent enough, the client folder log is used anyway; bestLogTime stays at
         // MinValue, so the header shows 00:00:00.
         if (string.IsNullOrEmpty(bestLogFile) && !string.IsNullOrEmpty(clientDir))

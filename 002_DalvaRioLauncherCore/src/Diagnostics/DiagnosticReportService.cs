@@ -306,8 +306,6 @@ public static class DiagnosticReportService
         var firstLine = errorMessage.Split('\n')[0].Trim();
         var key = category + ":" + firstLine;
 
-        // Check and set are not atomic. Two concurrent calls with the same key can both pass and
-        // both send.
         if (LastAutoReportTimes.TryGetValue(key, out var lastSent))
         {
             if (DateTime.UtcNow - lastSent < TimeSpan.FromMinutes(15))
@@ -316,8 +314,14 @@ public static class DiagnosticReportService
             }
         }
         // The timestamp is recorded before sending, so a failed generate or upload still blocks
-        // retries for 15 minutes.
-        LastAutoReportTimes[key] = DateTime.UtcNow;
+        // retries for 15 minutes. It is claimed atomically against the value read above, so of two
+        // concurrent calls with the same key only one sends.
+        if (!(lastSent == default
+                ? LastAutoReportTimes.TryAdd(key, DateTime.UtcNow)
+                : LastAutoReportTimes.TryUpdate(key, DateTime.UtcNow, lastSent)))
+        {
+            return (false, "");
+        }
 
         try
         {
@@ -345,10 +349,9 @@ public static class DiagnosticReportService
         // Null and empty lines both become "", so each still produces a blank line in
         // launcher.log.
         if (string.IsNullOrEmpty(line)) return "";
-        // Only group 1 is kept, so "password=abc" becomes "password=***PROTECTED***". For a
-        // ticket, hash or key match, group 1 is empty and the whole "name=value" pair is replaced
-        // by the mask.
-        return SensitivePatterns.Replace(line, "$1***PROTECTED***");
+        // The field name is kept and only its value is masked, so "password=abc" becomes
+        // "password=***PROTECTED***"; groups that did not match are empty.
+        return SensitivePatterns.Replace(line, "$1$3$5$7***PROTECTED***");
     }
  
     /// <summary>

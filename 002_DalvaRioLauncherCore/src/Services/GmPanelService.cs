@@ -101,8 +101,7 @@ public sealed class GmPanelService
         catch
         {
             status.IsPanelOnline = false;
-            // The text names the default address even when a different panelUrl was passed in.
-            status.Message = "GM-служба не отвечает на http://127.0.0.1:5080";
+            status.Message = "GM-служба не отвечает на " + panelUrl;
         }
 
         return status;

@@ -216,6 +216,8 @@ public static class LauncherSelfUpdateService
                 string actualSha = Convert.ToHexString(hashBytes);
                 if (!string.Equals(actualSha, release.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
+                    // The read stream is closed first, or the open file could not be deleted.
+                    await fs.DisposeAsync();
                     try { File.Delete(zipPath); } catch { }
                     return (false, "Скачанный файл обновления повреждён или подменён (контрольная сумма не совпадает). Текущая версия лаунчера сохранена — попробуйте позже.");
                 }
