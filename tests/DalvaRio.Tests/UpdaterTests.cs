@@ -12,29 +12,17 @@ public sealed class UpdaterTests
         source.File("a.txt", "new a");
         source.File("sub/b.txt", "new b");
         target.File("a.txt", "old a");
+        // A plain text file cannot be started, so the restart step throws after every file is in
+        // place; the update still counts as a success.
+        var launcher = target.File("launcher.txt", "not a program");
 
-        var code = Program.Main(["--pid", "0", "--source", source.Path, "--target", target.Path]);
+        var code = Program.Main(["--pid", "0", "--source", source.Path, "--target", target.Path, "--restart", launcher]);
 
         Assert.Equal(0, code);
         Assert.Equal("new a", File.ReadAllText(Path.Combine(target.Path, "a.txt")));
         Assert.Equal("new b", File.ReadAllText(Path.Combine(target.Path, "sub", "b.txt")));
         Assert.False(Directory.Exists(Path.Combine(target.Path, ".update-backup")));
         Assert.False(Directory.Exists(source.Path));
-    }
-
-    [Fact]
-    public void FailedRestartStillCountsAsSuccess()
-    {
-        using var source = new TempDir();
-        using var target = new TempDir();
-        source.File("a.txt", "new a");
-        // A plain text file cannot be started, so the restart step throws.
-        var launcher = target.File("launcher.txt", "not a program");
-
-        var code = Program.Main(["--source", source.Path, "--target", target.Path, "--restart", launcher]);
-
-        Assert.Equal(0, code);
-        Assert.Equal("new a", File.ReadAllText(Path.Combine(target.Path, "a.txt")));
     }
 
     [Fact]
