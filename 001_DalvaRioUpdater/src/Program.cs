@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using System.Threading;
@@ -110,7 +111,7 @@ public static class Program
         // The backup lives inside the target folder, so source and target must differ for the skip
         // rule in CopyDirectoryWithBackup to make sense.
         var backupRoot = Path.Combine(targetDir, ".update-backup");
-        var changedFiles = new System.Collections.Generic.List<(string Target, string Backup)>();
+        var changedFiles = new List<(string Target, string Backup)>();
 
         try
         {
@@ -229,7 +230,7 @@ public static class Program
         string source,
         string target,
         string backup,
-        System.Collections.Generic.List<(string Target, string Backup)> log)
+        List<(string Target, string Backup)> log)
     {
         Directory.CreateDirectory(target);
         Directory.CreateDirectory(backup);

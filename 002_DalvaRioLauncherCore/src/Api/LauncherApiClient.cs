@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using DalvaRio.Launcher.Core.Models; // <-- WAŻNY IMPORT
 
 namespace DalvaRio.Launcher.Core.Api;
 

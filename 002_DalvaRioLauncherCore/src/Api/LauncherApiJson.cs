@@ -4,13 +4,13 @@ using System.Text.Json.Serialization;
 namespace DalvaRio.Launcher.Core.Api
 {
     [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
-    [JsonSerializable(typeof(global::DalvaRio.Launcher.Core.Api.LauncherServerStatus))]
-    [JsonSerializable(typeof(global::DalvaRio.Launcher.Core.Api.LauncherNewsItem))]
-    [JsonSerializable(typeof(global::System.Collections.Generic.List<global::DalvaRio.Launcher.Core.Api.LauncherNewsItem>))]
-    [JsonSerializable(typeof(global::DalvaRio.Launcher.Core.Api.CharacterListRequest))]
-    [JsonSerializable(typeof(global::DalvaRio.Launcher.Core.Api.LauncherCharacterDto))]
-    [JsonSerializable(typeof(global::System.Collections.Generic.List<global::DalvaRio.Launcher.Core.Api.LauncherCharacterDto>))]
-    [JsonSerializable(typeof(global::DalvaRio.Launcher.Core.Api.CharacterApiEnvelope))]
+    [JsonSerializable(typeof(LauncherServerStatus))]
+    [JsonSerializable(typeof(LauncherNewsItem))]
+    [JsonSerializable(typeof(List<LauncherNewsItem>))]
+    [JsonSerializable(typeof(CharacterListRequest))]
+    [JsonSerializable(typeof(LauncherCharacterDto))]
+    [JsonSerializable(typeof(List<LauncherCharacterDto>))]
+    [JsonSerializable(typeof(CharacterApiEnvelope))]
     internal partial class LauncherApiJson : JsonSerializerContext
     {
     }

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using DalvaRio.Launcher.Core.Models; // <-- WAŻNY IMPORT
+using DalvaRio.Launcher.Core.Models;
 
 namespace DalvaRio.Launcher.Core.Config;
 
@@ -51,11 +51,11 @@ public sealed class LauncherSettings
 
     public bool DeveloperMode { get; set; }
 
-    public System.Collections.Generic.List<ServerProfile> Profiles { get; set; } = LauncherSettings.DefaultProfiles();
+    public List<ServerProfile> Profiles { get; set; } = DefaultProfiles();
 
-    public static System.Collections.Generic.List<ServerProfile> DefaultProfiles() => new()
+    public static List<ServerProfile> DefaultProfiles() => new()
     {
-        // === FORPSI — właściwy dostęp do sieci (domyślny) ===
+        // === FORPSI — real network access (default) ===
         new ServerProfile
         {
             Name = "ArcheAge Classic RU — Public FORPSI (203.0.113.76)",

@@ -180,7 +180,7 @@ public static partial class ClientCrashDiagnostic
 
     private static string FindRecentCrashDump(string clientBinDir, TimeSpan maxAge)
     {
-        var dataFolders = new System.Collections.Generic.List<string>();
+        var dataFolders = new List<string>();
         // Windows Error Reporting stores local dumps here; only files with the client name in them
         // are taken from it.
         string localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CrashDumps");
@@ -221,7 +221,7 @@ public static partial class ClientCrashDiagnostic
     {
         string clientDir = Path.GetDirectoryName(clientExePath);
         string myDocs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        var candidateLogs = new System.Collections.Generic.List<string>();
+        var candidateLogs = new List<string>();
 
         if (!string.IsNullOrEmpty(myDocs))
         {
@@ -277,7 +277,7 @@ public static partial class ClientCrashDiagnostic
             // writing.
             using var fs = new FileStream(bestLogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var reader = new StreamReader(fs, Encoding.UTF8);
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             string line;
             while ((line = reader.ReadLine()) != null)
             {

@@ -97,7 +97,7 @@ public sealed class ReleaseState
     public string ClientRevision { get; set; } = "";
     /// <summary>Отображаемое название сборки.</summary>
     public string? DisplayVersion { get; set; }
-    public System.DateTimeOffset InstalledAt { get; set; }
+    public DateTimeOffset InstalledAt { get; set; }
     [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
