@@ -230,7 +230,7 @@ public static class Program
         string source,
         string target,
         string backup,
-        List<(string Target, string Backup)> log)
+        List<(string Target, string Backup)> changedFiles)
     {
         Directory.CreateDirectory(target);
         Directory.CreateDirectory(backup);
@@ -248,7 +248,7 @@ public static class Program
                 // target already existed. Files that are new in the update have no entry, so
                 // rollback leaves them in place.
                 File.Copy(targetFile, backupFile, overwrite: true);
-                log.Add((targetFile, backupFile));
+                changedFiles.Add((targetFile, backupFile));
             }
 
             // Безопасное копирование файла с 10 попытками ожидания снятия NTFS-блокировок (до 4 секунд)
@@ -292,7 +292,7 @@ public static class Program
 
             // The backup tree mirrors the target tree, so two files with the same name in
             // different folders get separate backup paths.
-            CopyDirectoryWithBackup(dirPath, targetDirPath, backupDirPath, log);
+            CopyDirectoryWithBackup(dirPath, targetDirPath, backupDirPath, changedFiles);
         }
     }
 }

@@ -180,26 +180,26 @@ public static partial class ClientCrashDiagnostic
 
     private static string FindRecentCrashDump(string clientBinDir, TimeSpan maxAge)
     {
-        var dataFolders = new List<string>();
+        var dumpFiles = new List<string>();
         // Windows Error Reporting stores local dumps here; only files with the client name in them
         // are taken from it.
-        string localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CrashDumps");
-        if (Directory.Exists(localAppData)) dataFolders.AddRange(Directory.GetFiles(localAppData, "*archeage*.dmp"));
+        string crashDumpsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CrashDumps");
+        if (Directory.Exists(crashDumpsDir)) dumpFiles.AddRange(Directory.GetFiles(crashDumpsDir, "*archeage*.dmp"));
 
         if (!string.IsNullOrEmpty(clientBinDir) && Directory.Exists(clientBinDir))
         {
-            dataFolders.AddRange(Directory.GetFiles(clientBinDir, "*.dmp"));
+            dumpFiles.AddRange(Directory.GetFiles(clientBinDir, "*.dmp"));
             // The parent of the client folder is searched too, for dumps written to the game root.
             string gameRoot = Path.GetDirectoryName(clientBinDir);
             if (!string.IsNullOrEmpty(gameRoot) && Directory.Exists(gameRoot))
-                dataFolders.AddRange(Directory.GetFiles(gameRoot, "*.dmp"));
+                dumpFiles.AddRange(Directory.GetFiles(gameRoot, "*.dmp"));
         }
 
         DateTime cutoffUtc = DateTime.UtcNow - maxAge;
         string latestDump = null;
         DateTime latestTime = DateTime.MinValue;
 
-        foreach (var file in dataFolders)
+        foreach (var file in dumpFiles)
         {
             try
             {

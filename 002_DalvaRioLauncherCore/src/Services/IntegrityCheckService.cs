@@ -242,12 +242,12 @@ public static class IntegrityCheckService
                 // Keep the recorded pak state current so the full check doesn't take the
                 // pak we just rewrote for corruption and re-download it in a loop.
                 var installed = ReleaseState.Load(root);
-                var manifestFile = manifest?.Files.FirstOrDefault(f => string.Equals(f.Path, group.Key, StringComparison.OrdinalIgnoreCase))?.Sha256;
+                var pakSha256 = manifest?.Files.FirstOrDefault(f => string.Equals(f.Path, group.Key, StringComparison.OrdinalIgnoreCase))?.Sha256;
                 // State is saved only when both the manifest hash and a recorded release exist.
                 // Otherwise the next full check judges this pak by size and hash alone.
-                if (!string.IsNullOrEmpty(manifestFile) && !string.IsNullOrEmpty(installed.Release))
+                if (!string.IsNullOrEmpty(pakSha256) && !string.IsNullOrEmpty(installed.Release))
                 {
-                    installed.PatchedPaks[group.Key] = PatchedPakState.Capture(pakTarget, manifestFile);
+                    installed.PatchedPaks[group.Key] = PatchedPakState.Capture(pakTarget, pakSha256);
                     foreach (var item in items)
                         installed.PakEntries[$"{group.Key}!{item.Entry}"] = item.Sha256;
                     installed.Save(root);

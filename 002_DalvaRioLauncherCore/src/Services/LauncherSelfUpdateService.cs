@@ -162,7 +162,7 @@ public static class LauncherSelfUpdateService
             {
                 var buffer = new byte[81920];
                 long totalRead = 0;
-                var report = Stopwatch.StartNew();
+                var reportTimer = Stopwatch.StartNew();
                 long readSinceReport = 0;
                 double speed = 0;
 
@@ -176,12 +176,12 @@ public static class LauncherSelfUpdateService
                     // Reports are throttled to roughly every 250 ms; speed is bytes since the last
                     // report divided by the elapsed time, e.g. 2 097 152 bytes over 0.25 s gives 8
                     // MB/s.
-                    if (report.ElapsedMilliseconds >= 250 || totalRead == total)
+                    if (reportTimer.ElapsedMilliseconds >= 250 || totalRead == total)
                     {
-                        double sec = report.Elapsed.TotalSeconds;
+                        double sec = reportTimer.Elapsed.TotalSeconds;
                         if (sec > 0) speed = readSinceReport / sec;
                         readSinceReport = 0;
-                        report.Restart();
+                        reportTimer.Restart();
 
                         // Percent is capped at 100 in case more bytes arrive than the expected
                         // total.

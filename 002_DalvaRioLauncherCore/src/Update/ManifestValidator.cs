@@ -15,31 +15,31 @@ public static class ManifestValidator
     {
         // Every check appends a failure instead of returning, so one pass reports all problems at
         // once; only a null manifest stops early.
-        var release = new ManifestVerification();
+        var verification = new ManifestVerification();
         if (manifest is null)
         {
-            release.Fail("Манифест пуст или повреждён."); return release;
+            verification.Fail("Манифест пуст или повреждён."); return verification;
         }
-        if (manifest.Schema != 1) release.Fail($"Неподдерживаемая версия манифеста: {manifest.Schema}.");
-        if (!string.Equals(manifest.Product, "DalvaRioRU", StringComparison.Ordinal)) release.Fail("Манифест принадлежит другому продукту: '" + manifest.Product + "'.");
+        if (manifest.Schema != 1) verification.Fail($"Неподдерживаемая версия манифеста: {manifest.Schema}.");
+        if (!string.Equals(manifest.Product, "DalvaRioRU", StringComparison.Ordinal)) verification.Fail("Манифест принадлежит другому продукту: '" + manifest.Product + "'.");
         if (!string.Equals(manifest.Channel, expectedChannel, StringComparison.OrdinalIgnoreCase)) {
-            release.Fail($"Канал обновлений '{manifest.Channel}' не совпадает с ожидаемым '{expectedChannel}'.");
+            verification.Fail($"Канал обновлений '{manifest.Channel}' не совпадает с ожидаемым '{expectedChannel}'.");
         }
-        if (!Version.TryParse(manifest.Release, out _)) release.Fail("Некорректная версия релиза: '" + manifest.Release + "'.");
+        if (!Version.TryParse(manifest.Release, out _)) verification.Fail("Некорректная версия релиза: '" + manifest.Release + "'.");
         var display = manifest.DisplayVersion;
         if (display is not null && (display.Length > 64 || display.Any(char.IsControl)))
         {
-            release.Fail("Некорректное отображаемое название патча (displayVersion).");
+            verification.Fail("Некорректное отображаемое название патча (displayVersion).");
         }
-        if (string.IsNullOrWhiteSpace(manifest.Era)) release.Fail("В манифесте не указана эпоха.");
-        if (string.IsNullOrWhiteSpace(manifest.ClientRevision)) release.Fail("В манифесте не указана ревизия клиента.");
+        if (string.IsNullOrWhiteSpace(manifest.Era)) verification.Fail("В манифесте не указана эпоха.");
+        if (string.IsNullOrWhiteSpace(manifest.ClientRevision)) verification.Fail("В манифесте не указана ревизия клиента.");
 
         if (!Version.TryParse(manifest.MinLauncherVersion, out var required) || required < LauncherProduct.MinimumSupportedLauncher) {
-            release.Fail("Манифест требует неподдерживаемую версию лаунчера.");
+            verification.Fail("Манифест требует неподдерживаемую версию лаунчера.");
         }
         else if (currentLauncherVersion is not null && required > currentLauncherVersion)
         {
-            release.Fail($"Для этого обновления требуется лаунчер {required} или новее. Установлена версия {currentLauncherVersion}.");
+            verification.Fail($"Для этого обновления требуется лаунчер {required} или новее. Установлена версия {currentLauncherVersion}.");
         }
 
         // Paths are compared after turning backslashes into slashes and ignoring case, so "a\B"
@@ -50,22 +50,22 @@ public static class ManifestValidator
         var probe = Path.Combine(Path.GetTempPath(), "archeage-classic-manifest-probe");
         foreach (var file in manifest.Files)
         {
-            if (file is null) { release.Fail("Манифест содержит пустую запись файла."); continue; }
+            if (file is null) { verification.Fail("Манифест содержит пустую запись файла."); continue; }
             var p = file.Path.Replace('\\', '/');
             // An entry that fails the path check is skipped with continue, so it gets no
             // duplicate, size, hash or URL checks.
-            if (PathGuard.ResolveUnderRoot(probe, p) is null) { release.Fail("Недопустимый путь в манифесте: '" + file.Path + "'."); continue; }
-            if (PathGuard.IsProtectedUserPath(p)) { release.Fail("Манифест пытается перезаписать пользовательский файл: '" + file.Path + "'."); continue; }
-            if (!paths.Add(p)) release.Fail("Путь указан в манифесте дважды: '" + file.Path + "'.");
-            if (file.Size < 0) release.Fail("Некорректный размер файла '" + file.Path + "'.");
-            if (!Sha256Util.IsHexSha256(file.Sha256)) release.Fail("Некорректная контрольная сумма файла '" + file.Path + "'.");
+            if (PathGuard.ResolveUnderRoot(probe, p) is null) { verification.Fail("Недопустимый путь в манифесте: '" + file.Path + "'."); continue; }
+            if (PathGuard.IsProtectedUserPath(p)) { verification.Fail("Манифест пытается перезаписать пользовательский файл: '" + file.Path + "'."); continue; }
+            if (!paths.Add(p)) verification.Fail("Путь указан в манифесте дважды: '" + file.Path + "'.");
+            if (file.Size < 0) verification.Fail("Некорректный размер файла '" + file.Path + "'.");
+            if (!Sha256Util.IsHexSha256(file.Sha256)) verification.Fail("Некорректная контрольная сумма файла '" + file.Path + "'.");
             if (string.IsNullOrWhiteSpace(file.Url))
             {
-                release.Fail("Для файла '" + file.Path + "' не указан адрес загрузки.");
+                verification.Fail("Для файла '" + file.Path + "' не указан адрес загрузки.");
             }
             else if (!IsAllowedUrl(file.Url))
             {
-                release.Fail($"Недопустимый адрес загрузки для файла '{file.Path}': '{file.Url}'.");
+                verification.Fail($"Недопустимый адрес загрузки для файла '{file.Path}': '{file.Url}'.");
             }
         }
         var pakEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -73,42 +73,42 @@ public static class ManifestValidator
         {
             if (patch is null)
             {
-                release.Fail("Манифест содержит пустую запись изменения архива."); continue;
+                verification.Fail("Манифест содержит пустую запись изменения архива."); continue;
             }
             var pak = patch.Pak.Replace('\\', '/');
             // A pak patch must target a file that is also listed in Files, matched with the same
             // slash and case normalisation as the paths above.
             if (!manifest.Files.Any(f => f is not null && string.Equals(f.Path.Replace('\\', '/'), pak, StringComparison.OrdinalIgnoreCase)))
             {
-                release.Fail("Изменение архива ссылается на файл, которого нет в манифесте: '" + patch.Pak + "'.");
+                verification.Fail("Изменение архива ссылается на файл, которого нет в манифесте: '" + patch.Pak + "'.");
             }
             if (!IsSafePakEntry(patch.Path))
             {
-                release.Fail("Недопустимый путь внутри архива: '" + patch.Path + "'.");
+                verification.Fail("Недопустимый путь внутри архива: '" + patch.Path + "'.");
             }
             else {
             // The key joins the archive path and the entry path with '!', so the same entry may
             // appear once per archive but not twice in one archive.
             if (!pakEntries.Add(pak + "!" + patch.Path))
             {
-                release.Fail("Файл внутри архива указан дважды: '" + patch.Path + "'.");
+                verification.Fail("Файл внутри архива указан дважды: '" + patch.Path + "'.");
             }
             // Zero-byte entries are refused as well as entries over MaxPakEntrySize (256 MiB).
             if (patch.Size <= 0 || patch.Size > MaxPakEntrySize)
             {
-                release.Fail("Некорректный размер файла внутри архива '" + patch.Path + "'.");
+                verification.Fail("Некорректный размер файла внутри архива '" + patch.Path + "'.");
             }
             if (!Sha256Util.IsHexSha256(patch.Sha256))
             {
-                release.Fail("Некорректная контрольная сумма файла внутри архива '" + patch.Path + "'.");
+                verification.Fail("Некорректная контрольная сумма файла внутри архива '" + patch.Path + "'.");
             }
             if (string.IsNullOrWhiteSpace(patch.Url) || !IsAllowedUrl(patch.Url))
             {
-                release.Fail("Недопустимый адрес загрузки для файла внутри архива '" + patch.Path + "'.");
+                verification.Fail("Недопустимый адрес загрузки для файла внутри архива '" + patch.Path + "'.");
             }
             }
         }
-        return release;
+        return verification;
     }
 
     /// <summary>Путь внутри архива: только каталог <c>game/</c>, без абсолютных путей и

@@ -191,10 +191,10 @@ public static class PakPatcher
         {
             // Everything from the file table to the end of the file is saved as one range, because
             // both the table and appended data live there.
-            var columnOffset = pak.Header.FirstFileInfoOffset;
-            if (columnOffset <= 0 || columnOffset > info.Length)
+            var tableOffset = pak.Header.FirstFileInfoOffset;
+            if (tableOffset <= 0 || tableOffset > info.Length)
                 throw new InvalidDataException("Не удалось определить таблицу файлов архива.");
-            ranges.Add((columnOffset, info.Length - columnOffset));
+            ranges.Add((tableOffset, info.Length - tableOffset));
             AAPakFileInfo entry = default!;
             foreach (var item in items)
             {
@@ -204,7 +204,7 @@ public static class PakPatcher
                 long length = entry.Size + Math.Max(0, entry.PaddingSize);
                 // Only entries lying wholly before the file table are saved separately; the table
                 // range already covers the rest.
-                if (entry.Offset >= 0 && entry.Offset + length <= columnOffset && length > 0)
+                if (entry.Offset >= 0 && entry.Offset + length <= tableOffset && length > 0)
                     ranges.Add((entry.Offset, length));
             }
             // Свободные участки внутри архива тоже попадают в журнал: при неуспешной записи
@@ -212,7 +212,7 @@ public static class PakPatcher
             foreach (var free in pak.ExtraFiles ?? new List<AAPakFileInfo>())
             {
                 long length = free.Size + Math.Max(0, free.PaddingSize);
-                if (free.Offset < 0 || length <= 0 || free.Offset + length > columnOffset) continue;
+                if (free.Offset < 0 || length <= 0 || free.Offset + length > tableOffset) continue;
                 // A free block that overlaps a range already saved is skipped, so no byte is
                 // restored from two copies.
                 if (!ranges.Any(r => r.Offset < free.Offset + length && free.Offset < r.Offset + r.Length))
