@@ -140,7 +140,7 @@ public static partial class ClientCrashDiagnostic
             // form one parseable document.
             string wrappedXml = "<Root>" + xml + "</Root>";
             var doc = System.Xml.Linq.XDocument.Parse(wrappedXml);
-            var ns = (System.Xml.Linq.XNamespace)"http://schemas.microsoft.com/win/2004/08/events/event";
+            System.Xml.Linq.XNamespace ns = "http://schemas.microsoft.com/win/2004/08/events/event";
             foreach (var eventNode in doc.Descendants(ns + "Event"))
             {
                 var eventData = eventNode.Element(ns + "EventData");

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using DalvaRio.Launcher.Core.Models;
 using Microsoft.Win32;
 
 namespace DalvaRio.Launcher.Core.Services;
@@ -333,7 +334,7 @@ public static class ClientInstallationService
             // The revision number in the file version, product version or folder name is enough to
             // mark the target revision. Otherwise XLGames or ArcheAge markers give the
             // "compatible" label.
-            if (fileVersion.Contains("208022") || productVersion.Contains("208022") || dir.Contains("208022", StringComparison.OrdinalIgnoreCase))
+            if (fileVersion.Contains(LauncherProduct.ClientRevision) || productVersion.Contains(LauncherProduct.ClientRevision) || dir.Contains(LauncherProduct.ClientRevision, StringComparison.OrdinalIgnoreCase))
                 result.DetectedRevision = TargetRevision;
             else if (isArcheAge)
                 result.DetectedRevision = "1.2 (совместим)";

@@ -107,7 +107,7 @@ public sealed class HttpUpdateSource : IUpdateSource, IDisposable
             }
 
             var statusCode = (int)response.StatusCode;
-            if (statusCode == 429)
+            if (statusCode == (int)HttpStatusCode.TooManyRequests)
                 throw new HttpRequestException(
                     "\u0421\u0435\u0440\u0432\u0435\u0440 \u0432\u0440\u0435\u043c\u0435\u043d\u043d\u043e \u043e\u0433\u0440\u0430\u043d\u0438\u0447\u0438\u043b \u043a\u043e\u043b\u0438\u0447\u0435\u0441\u0442\u0432\u043e \u0437\u0430\u043f\u0440\u043e\u0441\u043e\u0432 (HTTP 429 Too Many Requests).",
                     null, response.StatusCode);

@@ -11,7 +11,7 @@ public static class ManifestValidator
     /// <summary>Проверяет содержимое манифеста перед установкой.</summary>
     /// <param name="manifest">Десериализованный манифест сервера.</param>
     /// <returns>Результат проверки с причиной отказа.</returns>
-    public static ManifestVerification Validate(LauncherManifest? manifest, string expectedChannel = "classic", Version? currentLauncherVersion = null)
+    public static ManifestVerification Validate(LauncherManifest? manifest, string expectedChannel = LauncherProduct.Channel, Version? currentLauncherVersion = null)
     {
         // Every check appends a failure instead of returning, so one pass reports all problems at
         // once; only a null manifest stops early.
@@ -21,7 +21,7 @@ public static class ManifestValidator
             verification.Fail("Манифест пуст или повреждён."); return verification;
         }
         if (manifest.Schema != 1) verification.Fail($"Неподдерживаемая версия манифеста: {manifest.Schema}.");
-        if (!string.Equals(manifest.Product, "DalvaRioRU", StringComparison.Ordinal)) verification.Fail("Манифест принадлежит другому продукту: '" + manifest.Product + "'.");
+        if (!string.Equals(manifest.Product, LauncherProduct.Name, StringComparison.Ordinal)) verification.Fail("Манифест принадлежит другому продукту: '" + manifest.Product + "'.");
         if (!string.Equals(manifest.Channel, expectedChannel, StringComparison.OrdinalIgnoreCase)) {
             verification.Fail($"Канал обновлений '{manifest.Channel}' не совпадает с ожидаемым '{expectedChannel}'.");
         }

@@ -65,7 +65,7 @@ public static class PathGuard
             || name.Equals("settings.aelcf", StringComparison.OrdinalIgnoreCase)
             || name.Equals("launcher.settings.json", StringComparison.OrdinalIgnoreCase)
             || name.Equals("customticket.xml", StringComparison.OrdinalIgnoreCase)
-            || name.Equals("release.json", StringComparison.OrdinalIgnoreCase);
+            || name.Equals(ReleaseState.FileName, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsReservedDeviceName(string segment)
