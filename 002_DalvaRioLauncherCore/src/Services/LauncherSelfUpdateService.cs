@@ -349,13 +349,3 @@ exit
         }
     }
 }
-
-public sealed class ServerStatusResult
-{
-    public bool IsOwnerMachine { get; init; }
-    public bool IsRunning { get; init; }
-    public bool LoginRunning { get; init; }
-    public bool GameRunning { get; init; }
-    public string Message { get; init; } = "";
-    public string LogsPath { get; init; } = "";
-}

@@ -7,6 +7,16 @@ using System.IO;
 
 namespace DalvaRio.Launcher.Core.Services
 {
+    public sealed class ServerStatusResult
+    {
+        public bool IsOwnerMachine { get; init; }
+        public bool IsRunning { get; init; }
+        public bool LoginRunning { get; init; }
+        public bool GameRunning { get; init; }
+        public string Message { get; init; } = "";
+        public string LogsPath { get; init; } = "";
+    }
+
     /// <summary>
     /// All status checks and startup waits use the same fixed ports: 1237 for login and 1239 for
     /// game.
