@@ -130,7 +130,7 @@ public static class DiagnosticReportService
             result.SummaryText = summaryText;
             await AddTextEntryAsync(archive, "summary.txt", summaryText, ct);
 
-            // Per-file entries из Environment collection
+            // One zip entry per file from the environment collection
             if (clientEnv != null)
             {
                 foreach (var (entryName, content) in clientEnv.Files)

@@ -56,34 +56,34 @@ public static class ClientTssSizeGuard
             // the reset.
             h = OpenProcess(ProcessVmOperation | ProcessVmRead | ProcessVmWrite | ProcessQueryLimited | Synchronize, false, processId);
             if (h == nint.Zero) { log($"[ЗАЩИТА] Нет доступа к процессу клиента (ошибка {Marshal.GetLastWin32Error()}), защита от вылета не активна."); return; }
-            uint x2 = 0, cn = 0;
+            uint x2GameBase = 0, cryNetworkBase = 0;
             // Modules are polled every 250 ms for at most three minutes.
             var deadline = DateTime.UtcNow.AddMinutes(3);
-            while ((x2 == 0 || cn == 0) && DateTime.UtcNow < deadline && !HasExited(h) && !ct.IsCancellationRequested)
+            while ((x2GameBase == 0 || cryNetworkBase == 0) && DateTime.UtcNow < deadline && !HasExited(h) && !ct.IsCancellationRequested)
             {
-                (x2, var x2Size) = FindModule(h, "x2game.dll");
-                (cn, _) = FindModule(h, "crynetwork.dll");
-                if (x2 != 0 && x2Size != X2GameImageSize)
+                (x2GameBase, var x2GameSize) = FindModule(h, "x2game.dll");
+                (cryNetworkBase, _) = FindModule(h, "crynetwork.dll");
+                if (x2GameBase != 0 && x2GameSize != X2GameImageSize)
                 {
                     // The offsets used below (WriterVtableRva/SizeOffset) only fit this client build;
                     // refuse to run against anything else.
-                    log($"[ЗАЩИТА] Неизвестная сборка x2game.dll (размер образа 0x{x2Size:X}), защита от вылета не нужна/не активна.");
+                    log($"[ЗАЩИТА] Неизвестная сборка x2game.dll (размер образа 0x{x2GameSize:X}), защита от вылета не нужна/не активна.");
                     return;
                 }
-                if (x2 == 0 || cn == 0) await Task.Delay(250, ct).ConfigureAwait(false);
+                if (x2GameBase == 0 || cryNetworkBase == 0) await Task.Delay(250, ct).ConfigureAwait(false);
             }
             // The loop can end on timeout, exit or cancellation before both modules are found. In
             // that case the method returns without logging.
-            if (x2 == 0 || cn == 0) return;
+            if (x2GameBase == 0 || cryNetworkBase == 0) return;
             uint lastReset = 0;
             while (!HasExited(h) && !ct.IsCancellationRequested)
             {
                 // Each read guards the next. The vtable check confirms the block belongs to the
                 // expected writer before anything is written. The size != lastReset test comes
                 // after TryWrite, so the write always happens and only the log is deduplicated.
-                if (TryRead(h, x2 + X2GameGlobalRva, out var writer)
+                if (TryRead(h, x2GameBase + X2GameGlobalRva, out var writer)
                     && writer != 0 && TryRead(h, writer + WriterOffset, out var block) && block != 0
-                    && TryRead(h, block, out var vtable) && IsExpectedWriter(vtable, cn)
+                    && TryRead(h, block, out var vtable) && IsExpectedWriter(vtable, cryNetworkBase)
                     && TryRead(h, block + SizeOffset, out var size)
                     && NeedsReset(size) && TryWrite(h, block + SizeOffset, 0)
                     && size != lastReset)
